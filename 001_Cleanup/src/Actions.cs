@@ -548,7 +548,7 @@ namespace Cleanup
             }
             catch(Exception ex)
             {
-                Tracer.CleanUp.Error(ex, "Cleaning registry "+ RegKey.Name);
+                Tracer.CleanUp.Error(ex, "Cleaning registry "+ RegKey?.Name);
             }
         }
 
@@ -709,22 +709,13 @@ namespace Cleanup
                 return path;
             }
             
-            // The "C:\" prefix stays in front of the expanded local app data path.
-            path = Utils.ExpandEnvironmentVariables(@"C:\%localappdata%\Citrix\ICA Client\icaconf.exe");
+            path = Utils.ExpandEnvironmentVariables(@"%localappdata%\Citrix\ICA Client\icaconf.exe");
             if (File.Exists(path))
             {
                 return path;
             }
 
-            path = Utils.ExpandEnvironmentVariables(@"C:\%localappdata%\Citrix\Program Files\ICA Client\icaconf.exe");
-            if (File.Exists(path))
-            {
-                return path;
-            }
-
-            path =
-                Utils.ExpandEnvironmentVariables(
-                    @"C:\%localappdata%\Citrix\Program Files (x86)\ICA Client\icaconf.exe");
+            path = Utils.ExpandEnvironmentVariables(@"%localappdata%\Citrix\Program Files\ICA Client\icaconf.exe");
             if (File.Exists(path))
             {
                 return path;
@@ -732,7 +723,7 @@ namespace Cleanup
 
             path =
                 Utils.ExpandEnvironmentVariables(
-                    @"C:\%localappdata%\Program Files\Obrotro\Receiver\icaconf.exe");
+                    @"%localappdata%\Citrix\Program Files (x86)\ICA Client\icaconf.exe");
             if (File.Exists(path))
             {
                 return path;
@@ -740,7 +731,15 @@ namespace Cleanup
 
             path =
                 Utils.ExpandEnvironmentVariables(
-                    @"C:\%localappdata%\Program Files (x86)\Citrix\Receiver\icaconf.exe");
+                    @"%localappdata%\Program Files\Obrotro\Receiver\icaconf.exe");
+            if (File.Exists(path))
+            {
+                return path;
+            }
+
+            path =
+                Utils.ExpandEnvironmentVariables(
+                    @"%localappdata%\Program Files (x86)\Citrix\Receiver\icaconf.exe");
 
             return path;
         }
