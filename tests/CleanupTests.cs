@@ -1,8 +1,10 @@
+using System;
 using System.Diagnostics;
 using System.Linq;
 using System.IO;
 using System.Text;
 using System.Threading;
+using System.Threading.Tasks;
 using Cleanup;
 using Xunit;
 
@@ -172,7 +174,10 @@ namespace Tests
             Key(@"Software\Obrotro\ICA Client\Engine");
             Key(@"Software\Obrotro\Program Neighborhood Agent");
 
-            Program.Main(new[] { "-perMachine", "-restart" });
+            File.AppendAllText(icaConf, "head -c 200000 /dev/zero\nhead -c 200000 /dev/zero >&2\n");
+
+            Assert.True(Task.Run(() => Program.Main(new[] { "-perMachine", "-restart" })).Wait(TimeSpan.FromSeconds(30)),
+                        "Cleanup hung on IcaConf's output");
 
             Assert.False(KeyExists(@"Software\Obrotro\ICA Client"));
             Assert.False(KeyExists(@"Software\Obrotro\Program Neighborhood Agent"));

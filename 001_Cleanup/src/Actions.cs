@@ -509,7 +509,10 @@ namespace Cleanup
                     {
                         // Opening a child can return null; the recursive call then throws and is
                         // logged by its own catch, so the remaining siblings are still visited.
-                        CleanClasses(RegKey.OpenSubKey(SubKeyName, true));
+                        using (var SubKey = RegKey.OpenSubKey(SubKeyName, true))
+                        {
+                            CleanClasses(SubKey);
+                        }
                     }
                 }
                 foreach (string ValName in RegKey.GetValueNames())
@@ -664,9 +667,11 @@ namespace Cleanup
                             UseShellExecute = false
                         };
                         var p = Process.Start(start);
+                        p.BeginOutputReadLine();
+                        p.BeginErrorReadLine();
 
-                        // Output is redirected but never read; waiting here keeps the next cleanup
-                        // step from starting while IcaConf is still running.
+                        // Output is read and dropped, so IcaConf never blocks on a full pipe; waiting
+                        // here keeps the next cleanup step from starting while IcaConf is still running.
                         p.WaitForExit();
                     });
             }
