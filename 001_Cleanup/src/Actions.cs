@@ -427,7 +427,7 @@ namespace Cleanup
         /// </summary>
         private static IEnumerable<IShortcut> ListAllShortcutsForPotentialRemoval()
         {
-            var allUsers =
+            var currentUserStartMenu =
                 Environment.GetFolderPath(Environment.SpecialFolder.StartMenu);
             var currentUserQL =
                 Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData),
@@ -435,14 +435,14 @@ namespace Cleanup
             var currentUserDesktop =
                 Environment.GetFolderPath(Environment.SpecialFolder.DesktopDirectory);
 
-            var fromAllUsers =
-                Dazzle.Install.Env.Shortcuts.GetShortcuts(allUsers, SearchOption.AllDirectories);
+            var fromCurrentUserStartMenu =
+                Dazzle.Install.Env.Shortcuts.GetShortcuts(currentUserStartMenu, SearchOption.AllDirectories);
             var fromQL =
                 Dazzle.Install.Env.Shortcuts.GetShortcuts(currentUserQL, SearchOption.AllDirectories);
             var fromCurrentUserDesktop =
                 Dazzle.Install.Env.Shortcuts.GetShortcuts(currentUserDesktop, SearchOption.AllDirectories);
 
-            return fromAllUsers.Concat(fromQL).Concat(fromCurrentUserDesktop);
+            return fromCurrentUserStartMenu.Concat(fromQL).Concat(fromCurrentUserDesktop);
         }
 
         /// <summary>
