@@ -413,7 +413,7 @@ namespace Cleanup
 
                     // Directory match is exact and case-insensitive; a plugin in a subfolder of a
                     // known path does not match.
-                    if (knownPaths.Contains<string>(targetDir, StringComparer.OrdinalIgnoreCase) &&
+                    if (knownPaths.Contains(targetDir, StringComparer.OrdinalIgnoreCase) &&
                         targetFileName.Equals("selfserviceplugin.exe", StringComparison.OrdinalIgnoreCase))
                     {
                         filesToDelete.Add(shortCut.Location);
@@ -675,8 +675,6 @@ namespace Cleanup
                         p.WaitForExit();
                     });
             }
-
-            return;
         }
 
         /// <summary>

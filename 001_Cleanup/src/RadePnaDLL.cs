@@ -20,7 +20,7 @@ namespace Cleanup
             [MarshalAs(UnmanagedType.LPWStr)] string appName);
 
         /// <summary>
-        /// Preloading radepna.dll from its configured full path means the DllImport below binds to
+        /// Preloading radepna.dll from its configured full path means the DllImport above binds to
         /// this already-loaded module instead of searching the default load path.
         /// </summary>
         static RadePnaDLL()
